@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Xml;
+using Middleware;
+using Xunit;
+
+// Every test uses port 10500, where the middleware listens.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VZTESTREST.Tests
+{
+    public class VZLoopTests
+    {
+        [Fact]
+        public void SSV_Command_PostsTheCommandAndReturnsTheMiddlewareReply()
+        {
+            StringWriter log = new StringWriter();
+            string reply = WithMiddleware(log, () => new VZLoop().SSV_Command(1, "CG01001"));
+            Assert.Contains("SSV_Command cmdShow=1 szCommand=CG01001", log.ToString());
+            Assert.Equal("CG01001", ReturnOf(reply, "SSV_CommandResponse"));
+        }
+
+        [Fact]
+        public void SSV_Read_PostsTheFluxAndReturnsTheMiddlewareReply()
+        {
+            StringWriter log = new StringWriter();
+            string reply = WithMiddleware(log, () => new VZLoop().SSV_Read("FLUX01"));
+            Assert.Contains("SSV_Read szFlux=FLUX01", log.ToString());
+            Assert.Equal("FLUX01", ReturnOf(reply, "SSV_ReadResponse"));
+        }
+
+        [Fact]
+        public void SSV_Command_ReturnsEmptyWhenNoMiddlewareListens()
+        {
+            Assert.Equal("", new VZLoop().SSV_Command(1, "P9999"));
+        }
+
+        private static string WithMiddleware(TextWriter log, Func<string> call)
+        {
+            MiddlewareServer middleware = new MiddlewareServer(log);
+            middleware.Start();
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                middleware.Stop();
+            }
+        }
+
+        // The return value inside the named response element of a SOAP reply.
+        private static string ReturnOf(string envelope, string response)
+        {
+            XmlDocument reply = new XmlDocument();
+            reply.LoadXml(envelope);
+            return reply.GetElementsByTagName(response, "*")[0].InnerText;
+        }
+    }
+}
