@@ -65,6 +65,7 @@ namespace VZTESTREST
                 HttpWebResponse response = (HttpWebResponse)res.GetResponse();
                 // Get the response stream
                 string s = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
                 // The raw SOAP response envelope is returned as it stands, without extracting the
                 // result element.
                 return s;
@@ -119,6 +120,7 @@ namespace VZTESTREST
                 HttpWebResponse response = (HttpWebResponse)res.GetResponse();
                 // Get the response stream
                 string s = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
                 return s;
             }
             catch (Exception)

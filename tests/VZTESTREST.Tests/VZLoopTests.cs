@@ -30,6 +30,21 @@ namespace VZTESTREST.Tests
         }
 
         [Fact]
+        public void SSV_Command_AnswersEveryCallOfSuccessiveClicks()
+        {
+            // Each click sends two commands; a reply left open would hold one of the two
+            // connections allowed to the middleware, and the third call would wait for it.
+            VZLoop vz = new VZLoop();
+            string third = WithMiddleware(new StringWriter(), () =>
+            {
+                vz.SSV_Command(1, "CG01001");
+                vz.SSV_Command(1, "P1");
+                return vz.SSV_Command(1, "CG01001");
+            });
+            Assert.Equal("CG01001", ReturnOf(third, "SSV_CommandResponse"));
+        }
+
+        [Fact]
         public void SSV_Command_ReturnsEmptyWhenNoMiddlewareListens()
         {
             Assert.Equal("", new VZLoop().SSV_Command(1, "P9999"));
