@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel.Web;
+using System.Text;
 using System.Xml;
 using Middleware;
 using Xunit;
@@ -48,6 +52,28 @@ namespace VZTESTREST.Tests
         public void SSV_Command_ReturnsEmptyWhenNoMiddlewareListens()
         {
             Assert.Equal("", new VZLoop().SSV_Command(1, "P9999"));
+        }
+
+        [Fact]
+        public void RestSSV_Command_AnswersTheMiddlewareReplyAsJson()
+        {
+            StringWriter log = new StringWriter();
+            string json = WithMiddleware(log, () =>
+            {
+                WebServiceHost host = new WebServiceHost(typeof(VZLoop), new Uri("http://localhost:8734/"));
+                host.Open();
+                try
+                {
+                    return new WebClient().DownloadString("http://localhost:8734/SSV_Command?cmdShow=1&szCommand=P1234");
+                }
+                finally
+                {
+                    host.Close();
+                }
+            });
+            string reply = (string)new DataContractJsonSerializer(typeof(string)).ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+            Assert.Contains("SSV_Command cmdShow=1 szCommand=P1234", log.ToString());
+            Assert.Equal("P1234", ReturnOf(reply, "SSV_CommandResponse"));
         }
 
         private static string WithMiddleware(TextWriter log, Func<string> call)
