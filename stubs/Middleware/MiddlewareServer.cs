@@ -54,15 +54,7 @@ namespace Middleware
                 {
                     return; // stopped
                 }
-                try
-                {
-                    Answer(context);
-                }
-                catch (Exception)
-                {
-                    // An envelope that can't be read gets a server error, as a SOAP server gives.
-                    context.Response.StatusCode = 500;
-                }
+                Answer(context);
                 context.Response.Close();
             }
         }
