@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
 using System.ServiceModel;
 using System.ServiceModel.Web;
@@ -27,17 +28,16 @@ namespace VZTESTREST
                 HttpWebRequest res = (HttpWebRequest)WebRequest.Create("http://localhost:10500/Pyxvital.exe/soap/IPyxvital");
 
                 // Set values for the request back
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 //Final SOAP message elements
                 string postData = "<?xml version=\"1.0\"?>";
-                postData += "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\">";
+                postData += "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\">";
                 postData += "<SOAP-ENV:Body SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">";
                 postData += "<NS1:SSV_Command xmlns:NS1=\"urn:Pyxvital-IPyxvital\">";
                 postData += "<cmdShow xsi:type=\"xsd:int\">" + cmdShow + "</cmdShow>";
                 postData += "<szCommand xsi:type=\"xsd:string\">";
-                // szCommand is inserted without XML escaping, so a value containing '<' or '&'
-                // produces a malformed envelope.
-                postData += szCommand;
+                // szCommand is escaped, so that '<' or '&' in it stays text inside the element.
+                postData += SecurityElement.Escape(szCommand);
                 postData += "</szCommand>";
                 postData += "</NS1:SSV_Command>";
                 postData += "</SOAP-ENV:Body>";
@@ -47,8 +47,7 @@ namespace VZTESTREST
 
                 // Set the content type of the data being posted to XML
                 res.Method = "POST";
-                // The header declares UTF-8 while the body is encoded as ASCII; the two agree only
-                // while every character is below 128, and any other character is sent as '?'.
+                // The body is encoded as UTF-8, as the header declares.
                 res.ContentType = "text/xml; charset=utf-8";
 
                 // Set the content length of the string being posted
@@ -88,15 +87,15 @@ namespace VZTESTREST
                 HttpWebRequest res = (HttpWebRequest)WebRequest.Create("http://localhost:10500/Pyxvital.exe/soap/IPyxvital");
 
                 // Set values for the request back
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 //Final SOAP message elements
                 string postData = "<?xml version=\"1.0\"?>";
-                postData += "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\">";
+                postData += "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\">";
                 postData += "<SOAP-ENV:Body SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">";
                 postData += "<NS1:SSV_Read xmlns:NS1=\"urn:Pyxvital-IPyxvital\">";
                 postData += "<szFlux xsi:type=\"xsd:string\">";
-                // szFlux is inserted without XML escaping, like szCommand.
-                postData += szFlux;
+                // szFlux is escaped, like szCommand.
+                postData += SecurityElement.Escape(szFlux);
                 postData += "</szFlux>";
                 postData += "</NS1:SSV_Read>";
                 postData += "</SOAP-ENV:Body>";

@@ -54,7 +54,14 @@ namespace Middleware
                 {
                     return; // stopped
                 }
-                Answer(context);
+                try
+                {
+                    Answer(context);
+                }
+                catch (XmlException)
+                {
+                    context.Response.StatusCode = 500; // the request is not well-formed XML
+                }
                 context.Response.Close();
             }
         }

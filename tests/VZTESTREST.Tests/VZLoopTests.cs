@@ -15,22 +15,27 @@ namespace VZTESTREST.Tests
 {
     public class VZLoopTests
     {
-        [Fact]
-        public void SSV_Command_PostsTheCommandAndReturnsTheMiddlewareReply()
+        // Markup characters and accented letters must reach the middleware as they were given.
+        [Theory]
+        [InlineData("CG01001")]
+        [InlineData("Hélène & <Fils>")]
+        public void SSV_Command_PostsTheCommandAndReturnsTheMiddlewareReply(string command)
         {
             StringWriter log = new StringWriter();
-            string reply = WithMiddleware(log, () => new VZLoop().SSV_Command(1, "CG01001"));
-            Assert.Contains("SSV_Command cmdShow=1 szCommand=CG01001", log.ToString());
-            Assert.Equal("CG01001", ReturnOf(reply, "SSV_CommandResponse"));
+            string reply = WithMiddleware(log, () => new VZLoop().SSV_Command(1, command));
+            Assert.Contains("SSV_Command cmdShow=1 szCommand=" + command, log.ToString());
+            Assert.Equal(command, ReturnOf(reply, "SSV_CommandResponse"));
         }
 
-        [Fact]
-        public void SSV_Read_PostsTheFluxAndReturnsTheMiddlewareReply()
+        [Theory]
+        [InlineData("FLUX01")]
+        [InlineData("Hélène & <Fils>")]
+        public void SSV_Read_PostsTheFluxAndReturnsTheMiddlewareReply(string flux)
         {
             StringWriter log = new StringWriter();
-            string reply = WithMiddleware(log, () => new VZLoop().SSV_Read("FLUX01"));
-            Assert.Contains("SSV_Read szFlux=FLUX01", log.ToString());
-            Assert.Equal("FLUX01", ReturnOf(reply, "SSV_ReadResponse"));
+            string reply = WithMiddleware(log, () => new VZLoop().SSV_Read(flux));
+            Assert.Contains("SSV_Read szFlux=" + flux, log.ToString());
+            Assert.Equal(flux, ReturnOf(reply, "SSV_ReadResponse"));
         }
 
         [Fact]
