@@ -87,10 +87,14 @@ namespace GarnoDor
             }
             catch (Exception)
             {
-                // Setting the text here raises TextChanged again, which then resizes the grid to 2
+                // An emptied box, while a new count is typed, leaves the rows as they are. Other
+                // text is set to 2 here, which raises TextChanged again and resizes the grid to 2
                 // rows.
-                v = 2;
-                nbTbx.Text = v.ToString();
+                if (nbTbx.Text.Trim().Length > 0)
+                {
+                    v = 2;
+                    nbTbx.Text = v.ToString();
+                }
             }
         }
 

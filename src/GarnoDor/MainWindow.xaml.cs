@@ -92,7 +92,10 @@ namespace GarnoDor
                         // refreshed from a newer zip.
                         if (!Directory.Exists(appDir + "CCAM"))
                         {
-                            UnzipFile(File.OpenRead(appDir + "CCAM.zip"), appDir, new string[] { ".tab", ".xml", ".srt" });
+                            using (Stream zip = File.OpenRead(appDir + "CCAM.zip"))
+                            {
+                                UnzipFile(zip, appDir, new string[] { ".tab", ".xml", ".srt" });
+                            }
                         }
                         // Field 4 picks the table set and the coordination flag: 1 gives set 1
                         // with N, 2 gives set 2 with N, 3 gives set 1 with O, and any other value
@@ -120,8 +123,7 @@ namespace GarnoDor
                 }
                 catch (Exception ex)
                 {
-                    //rien
-                    ex.ToString();
+                    MessageBox.Show(ex.Message);
                 }
             }
         }
