@@ -25,7 +25,7 @@ namespace VZTESTREST
             // from an empty reply.
             try
             {
-                HttpWebRequest res = (HttpWebRequest)WebRequest.Create("http://localhost:10500/Pyxvital.exe/soap/IPyxvital");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://localhost:10500/Pyxvital.exe/soap/IPyxvital");
 
                 // Set values for the request back
                 UTF8Encoding encoding = new UTF8Encoding();
@@ -46,22 +46,22 @@ namespace VZTESTREST
                 byte[] data = encoding.GetBytes(postData);
 
                 // Set the content type of the data being posted to XML
-                res.Method = "POST";
+                request.Method = "POST";
                 // The body is encoded as UTF-8, as the header declares.
-                res.ContentType = "text/xml; charset=utf-8";
+                request.ContentType = "text/xml; charset=utf-8";
 
                 // Set the content length of the string being posted
-                res.ContentLength = data.Length;
+                request.ContentLength = data.Length;
 
                 // Encode and send the data
-                using (Stream newStream = res.GetRequestStream())
+                using (Stream newStream = request.GetRequestStream())
                 {
                     // ContentLength was set from the encoded byte count, so exactly that many
                     // bytes must be written before GetResponse is called.
                     newStream.Write(data, 0, data.Length);
                 }
                 // Make the request
-                HttpWebResponse response = (HttpWebResponse)res.GetResponse();
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 // Get the response stream
                 string s = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 response.Close();
@@ -84,7 +84,7 @@ namespace VZTESTREST
             try
             {
                 // Create a new HttpWebRequest object.
-                HttpWebRequest res = (HttpWebRequest)WebRequest.Create("http://localhost:10500/Pyxvital.exe/soap/IPyxvital");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://localhost:10500/Pyxvital.exe/soap/IPyxvital");
 
                 // Set values for the request back
                 UTF8Encoding encoding = new UTF8Encoding();
@@ -104,19 +104,19 @@ namespace VZTESTREST
                 byte[] data = encoding.GetBytes(postData);
 
                 // Set the content type of the data being posted to XML
-                res.Method = "POST";
-                res.ContentType = "text/xml; charset=utf-8";
+                request.Method = "POST";
+                request.ContentType = "text/xml; charset=utf-8";
 
                 // Set the content length of the string being posted
-                res.ContentLength = data.Length;
+                request.ContentLength = data.Length;
 
                 // Encode and send the data
-                using (Stream newStream = res.GetRequestStream())
+                using (Stream newStream = request.GetRequestStream())
                 {
                     newStream.Write(data, 0, data.Length);
                 }
                 // Make the request
-                HttpWebResponse response = (HttpWebResponse)res.GetResponse();
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 // Get the response stream
                 string s = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 response.Close();
